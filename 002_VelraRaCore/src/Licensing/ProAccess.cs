@@ -1,0 +1,9 @@
+using VelraRa.Core.Tweaks;
+
+namespace VelraRa.Core.Licensing;
+
+public static class ProAccess
+{
+    /// <summary>A tweak is Pro when it sits on any tab other than Free.</summary>
+    public static bool IsPro(Tweak t) => t.Tab != Tab.Free;
+}
