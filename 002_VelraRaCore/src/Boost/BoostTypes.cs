@@ -1,10 +1,10 @@
 namespace VelraRa.Core.Boost;
 
 /// <summary>A running process as seen by the process collector.</summary>
-public record RunningProcess(int Id, string Name, string Path, bool HasWindow);
+public record RunningProcess(int Id, string Name, string? Path, bool HasWindow);
 
 /// <summary>An app we closed, remembered so we can put it back.</summary>
-public record ClosedApp(string Name, int Processes, string RelaunchPath);
+public record ClosedApp(string Name, int Processes, string? RelaunchPath);
 
 /// <summary>
 /// Outcome of one boost run. Closed and PausedServices drive the summary; LeftOpen and Failed are

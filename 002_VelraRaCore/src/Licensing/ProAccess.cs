@@ -4,6 +4,6 @@ namespace VelraRa.Core.Licensing;
 
 public static class ProAccess
 {
-    /// <summary>A tweak is Pro when it sits on any tab other than Free.</summary>
-    public static bool IsPro(Tweak t) => t.Tab != Tab.Free;
+    /// <summary>A tweak is Pro when it sits on any tab other than General.</summary>
+    public static bool IsPro(Tweak t) => t.Tab != TweakTab.General;
 }

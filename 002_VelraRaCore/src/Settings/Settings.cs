@@ -14,7 +14,7 @@ public record AppSettings(string ThemeId, bool BoostDeep = false)
 /// <summary>settings.json on disk. A broken file gives you the defaults, no crash.</summary>
 public class SettingsStore(string path)
 {
-    public static string DefaultPath => VelraRa.Core.Platform.AppPaths.File("settings.json");
+    public static string DefaultPath => VelraRa.Core.AppPaths.File("settings.json");
 
     public AppSettings Load()
     {

@@ -1,4 +1,5 @@
 using Microsoft.Win32;
+using VelraRa.Core.Platform;
 
 namespace VelraRa.Core.Tweaks;
 

@@ -127,7 +127,7 @@ public class TweakEngine
         // anything changes.
         if (keys.Count == 0)
             throw new InvalidOperationException(
-                k.Group == KeyGroup.Connections
+                k.Group == KeyGroup.ConnectedInterfaces
                     ? "No connected network was found on this PC. Connect to the internet and try again."
                     : "No network adapter was found on this PC.");
         return new KeyGroupOriginal(keys.Select(p => new KeyOriginal(p,
