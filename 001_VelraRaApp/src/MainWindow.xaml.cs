@@ -2,6 +2,7 @@ using System.Net.Http;
 using System.Windows;
 using System.Windows.Controls;
 using VelraRa.Core.Backup;
+using VelraRa.Core.Boost;
 using VelraRa.Core.Hardware;
 using VelraRa.Core.Licensing;
 using VelraRa.Core.Platform;
@@ -28,6 +29,8 @@ public partial class MainWindow : Window
     private readonly TokenVerifier _verifier = new(LicenseConfig.PublicKey);
     private readonly string _pc = PcId.ForThisPc();
     private HashSet<string> _tickedTweaks = [];
+    private readonly BoostStore _boostStore = new(BoostStore.DefaultPath);
+    private readonly HashSet<string> _tickedApps = [], _tickedServices = [];
 
     public MainWindow(SettingsStore settingsStore, AppSettings settings)
     {
@@ -41,6 +44,7 @@ public partial class MainWindow : Window
         _vendor = GpuVendors.From(_specs.GpuNames);
         ShowWarnings();
         SetUpTweaks();
+        SetUpBoost();
     }
 
     private void ShowWarnings()
@@ -60,6 +64,16 @@ public partial class MainWindow : Window
 
     private LicenseState Licence() =>
         LicenseEvaluator.Evaluate(_licenseStore.Load().Token, _verifier, _pc, DateTimeOffset.Now);
+
+    /// <summary>The lines that have something to say, one under the other.</summary>
+    private static string Lines(params string?[] lines) => string.Join("\n", lines.OfType<string>());
+
+    /// <summary>"Label: a, b", or null for an empty list.</summary>
+    private static string? Listed(string label, IReadOnlyList<string> items) =>
+        items.Count > 0 ? $"{label}: {string.Join(", ", items)}" : null;
+
+    private static void Header(Panel panel, string text) =>
+        panel.Children.Add(new TextBlock { Text = text, FontWeight = FontWeights.Bold, Margin = new Thickness(0, 8, 0, 2) });
 
     /// <summary>A ticked row, with the accent's soft colour behind it while ticked.</summary>
     private static Border Row(string text, ISet<string> ticked, string id)
@@ -141,5 +155,71 @@ public partial class MainWindow : Window
     {
         TweakOutcome.Text = string.Join("\n", TickedTweaks().Select(t => $"{t.Name}: {_engine.Undo(t).Message}"));
         ShowTweaks();
+    }
+
+    // ---------- Boost ----------
+
+    private void SetUpBoost()
+    {
+        DeepBox.IsChecked = _settings.BoostDeep;
+        DeepBox.Click += (_, _) =>
+        {
+            _settings = _settings with { BoostDeep = DeepBox.IsChecked == true };
+            _settingsStore.Save(_settings);
+            ShowBoost();
+        };
+        // A boost that was never restored, even before a restart, can still be put back.
+        RestoreButton.IsEnabled = NewBoost().IsActive;
+        ShowBoost();
+    }
+
+    private void ShowBoost()
+    {
+        BoostList.Children.Clear();
+        Header(BoostList, "Optional apps");
+        foreach (var a in BoostCatalog.Apps.Where(a => a.Optional)) BoostList.Children.Add(Row(a.Name, _tickedApps, a.Name));
+        Header(BoostList, "Background apps");
+        foreach (var a in BoostCatalog.Apps.Where(a => !a.Optional)) BoostList.Children.Add(Row(a.Name, _tickedApps, a.Name));
+        Header(BoostList, "Services");
+        foreach (var s in BoostCatalog.Services.Where(s => DeepBox.IsChecked == true || !s.Deep))
+            BoostList.Children.Add(Row(s.Name, _tickedServices, s.Name));
+    }
+
+    private GameBoost NewBoost() => new(new WinProcesses(), _services, _boostStore,
+        [.. BoostCatalog.Apps.Where(a => _tickedApps.Contains(a.Name))],
+        [.. BoostCatalog.Services.Where(s => _tickedServices.Contains(s.Name))]);
+
+    private async void RunBoost(object sender, RoutedEventArgs e)
+    {
+        var boost = NewBoost();
+        var deep = DeepBox.IsChecked == true;
+        BoostButton.IsEnabled = false;
+        BoostOutcome.Text = "Boosting…";
+        try
+        {
+            var r = await Task.Run(() => boost.Run(deep));
+            BoostOutcome.Text = Lines(r.Summary, r.CountLine, Listed("Left open, in use", r.LeftOpen), Listed("Failed", r.Failed));
+        }
+        catch (Exception ex) { BoostOutcome.Text = ex.Message; }
+        finally
+        {
+            BoostButton.IsEnabled = true;
+            RestoreButton.IsEnabled = boost.IsActive;
+        }
+    }
+
+    private async void RestoreBoost(object sender, RoutedEventArgs e)
+    {
+        var boost = NewBoost();
+        RestoreButton.IsEnabled = false;
+        BoostOutcome.Text = "Putting things back…";
+        try
+        {
+            var r = await Task.Run(boost.Restore);
+            BoostOutcome.Text = Lines(Listed("Reopened", r.Reopened), Listed("Restarted", r.Restarted),
+                                      Listed("Failed", r.Failed), "Restore finished.");
+        }
+        catch (Exception ex) { BoostOutcome.Text = ex.Message; }
+        finally { RestoreButton.IsEnabled = boost.IsActive; }
     }
 }
