@@ -1,8 +1,11 @@
 using System.Net.Http;
 using System.Windows;
 using System.Windows.Controls;
+using System.IO;
 using VelraRa.Core.Backup;
+using VelraRa.Core.Benchmarks;
 using VelraRa.Core.Boost;
+using VelraRa.Core.Cleaning;
 using VelraRa.Core.Hardware;
 using VelraRa.Core.Licensing;
 using VelraRa.Core.Platform;
@@ -30,7 +33,9 @@ public partial class MainWindow : Window
     private readonly string _pc = PcId.ForThisPc();
     private HashSet<string> _tickedTweaks = [];
     private readonly BoostStore _boostStore = new(BoostStore.DefaultPath);
-    private readonly HashSet<string> _tickedApps = [], _tickedServices = [];
+    private readonly HashSet<string> _tickedApps = [], _tickedServices = [], _tickedClean = [];
+    private readonly BenchmarkStore _benchStore = new(BenchmarkStore.DefaultPath);
+    private CancellationTokenSource? _recording;
 
     public MainWindow(SettingsStore settingsStore, AppSettings settings)
     {
@@ -45,6 +50,8 @@ public partial class MainWindow : Window
         ShowWarnings();
         SetUpTweaks();
         SetUpBoost();
+        _ = ShowClean();
+        ShowBenchmarks();
     }
 
     private void ShowWarnings()
@@ -222,4 +229,77 @@ public partial class MainWindow : Window
         catch (Exception ex) { BoostOutcome.Text = ex.Message; }
         finally { RestoreButton.IsEnabled = boost.IsActive; }
     }
+
+    // ---------- Clean ----------
+
+    private async Task ShowClean()
+    {
+        var cutoff = DateTime.Now.AddHours(-24);
+        var sizes = await Task.Run(() => Cleaner.Targets.Select(t => Cleaner.Measure(t, cutoff)).ToList());
+        CleanList.Children.Clear();
+        foreach (var (t, size) in Cleaner.Targets.Zip(sizes))
+            CleanList.Children.Add(Row($"{t.Name}: {Cleaner.FormatSize(size.Bytes)} in {size.Files} files\n{t.Description}",
+                                       _tickedClean, t.Id));
+    }
+
+    private async void RunClean(object sender, RoutedEventArgs e)
+    {
+        var cutoff = DateTime.Now.AddHours(-24);
+        var targets = Cleaner.Targets.Where(t => _tickedClean.Contains(t.Id)).ToList();
+        CleanButton.IsEnabled = false;
+        CleanOutcome.Text = "Cleaning…";
+        try
+        {
+            var results = await Task.Run(() => targets.Select(t => Cleaner.Clean(t, cutoff)).ToList());
+            CleanOutcome.Text = $"Freed {Cleaner.FormatSize(results.Sum(r => r.FreedBytes))}, " +
+                                $"{results.Sum(r => r.Deleted)} files removed, {results.Sum(r => r.Skipped)} files in use left alone.";
+            await ShowClean();
+        }
+        catch (Exception ex) { CleanOutcome.Text = ex.Message; }
+        finally { CleanButton.IsEnabled = true; }
+    }
+
+    // ---------- Benchmark ----------
+
+    private void ShowBenchmarks() =>
+        BenchList.ItemsSource = _benchStore.All.Reverse().Select(r =>
+            $"{r.When:g} · {r.Game} · {r.AvgFps:0} fps average · {r.Low1Fps:0} fps 1% low · {r.Seconds} s · {r.TweaksOn} tweaks on").ToList();
+
+    private async void Record(object sender, RoutedEventArgs e)
+    {
+        if (!int.TryParse(SecondsBox.Text, out var seconds) || seconds <= 0)
+        {
+            BenchOutcome.Text = "Enter how many seconds to record.";
+            return;
+        }
+        _recording = new CancellationTokenSource();
+        RecordButton.IsEnabled = false;
+        CancelButton.IsEnabled = true;
+        BenchOutcome.Text = $"Switch to your game: recording starts in 5 seconds and lasts {seconds} seconds.";
+        try
+        {
+            var recorder = new PresentMonRecorder(Path.Combine(AppContext.BaseDirectory, "PresentMon.exe"));
+            var csv = await recorder.RecordAsync(seconds, 5, _recording.Token);
+            if (FrameAnalyzer.Analyze(csv) is not { } a)
+            {
+                BenchOutcome.Text = "No game was found in the recording. Record while the game runs.";
+                return;
+            }
+            var result = new BenchmarkResult(DateTime.Now, a.Game, seconds, a.AvgFps, a.Low1Fps, a.Frames, _backup.Ids.Count);
+            var previous = _benchStore.PreviousRun(result);
+            _benchStore.Add(result);
+            BenchOutcome.Text = Lines($"{a.Game}: {a.AvgFps:0} fps average, {a.Low1Fps:0} fps 1% low",
+                previous is null ? null : $"Against the last run: {BenchmarkCompare.Describe(previous.AvgFps, result.AvgFps)}");
+            ShowBenchmarks();
+        }
+        catch (OperationCanceledException) { BenchOutcome.Text = "Recording cancelled."; }
+        catch (Exception ex) { BenchOutcome.Text = ex.Message; }
+        finally
+        {
+            RecordButton.IsEnabled = true;
+            CancelButton.IsEnabled = false;
+        }
+    }
+
+    private void CancelRecording(object sender, RoutedEventArgs e) => _recording?.Cancel();
 }
