@@ -68,3 +68,41 @@ public class LicenseTests
         Assert.Equal(Access.Free, Evaluate(Sign(_key, "pc1", Now.AddDays(30), "gift", "yearly")).Access);
     }
 }
+
+public class LicenseClientTests
+{
+    [Fact]
+    public async Task RefusalsComeBackWithoutATokenWithTheServersMessage()
+    {
+        using var server = new VelraRa.Stubs.LicenseServer();
+        var client = new LicenseClient(new HttpClient(), server.Url);
+        foreach (var result in new[] { await client.ActivateAsync(" KEY-1 ", "pc1"), await client.StartTrialAsync("pc1") })
+            Assert.Equal(new ServerResult(null, VelraRa.Stubs.LicenseServer.Refusal, KeyRejected: true), result);
+    }
+
+    [Fact]
+    public async Task NothingListeningGivesTheOfflineMessage()
+    {
+        var client = new LicenseClient(new HttpClient(), $"http://127.0.0.1:{VelraRa.Stubs.LicenseServer.FreePort()}/");
+        var result = await client.ActivateAsync("KEY-1", "pc1");
+        Assert.Null(result.Token);
+        Assert.False(result.KeyRejected);
+        Assert.StartsWith("Couldn't reach the VelraRa license server.", result.Error);
+    }
+
+    [Fact]
+    public void StoreRoundTripsAndABrokenFileIsEmpty()
+    {
+        var path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "sub", "license.json");
+        var store = new LicenseStore(path);
+        Assert.Equal(LicenseFile.Empty, store.Load());
+        store.Save(new LicenseFile("token", "KEY-1"));
+        Assert.Equal(new LicenseFile("token", "KEY-1"), new LicenseStore(path).Load());
+        File.WriteAllText(path, "{ broken");
+        Assert.Equal(LicenseFile.Empty, store.Load());
+    }
+
+    [Fact]
+    public void PcIdIgnoresCaseAndSpaces() =>
+        Assert.Equal(PcId.FromMachineGuid("abc-DEF"), PcId.FromMachineGuid("  ABC-def \n"));
+}

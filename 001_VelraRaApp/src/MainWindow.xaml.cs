@@ -1,7 +1,9 @@
 using System.Net.Http;
 using System.Windows;
 using System.Windows.Controls;
+using System.Diagnostics;
 using System.IO;
+using VelraRa.Core;
 using VelraRa.Core.Backup;
 using VelraRa.Core.Benchmarks;
 using VelraRa.Core.Boost;
@@ -12,6 +14,8 @@ using VelraRa.Core.Platform;
 using VelraRa.Core.Safety;
 using VelraRa.Core.Settings;
 using VelraRa.Core.Tweaks;
+using VelraRa.Core.Updates;
+using Velopack;
 
 namespace VelraRa.App;
 
@@ -36,6 +40,8 @@ public partial class MainWindow : Window
     private readonly HashSet<string> _tickedApps = [], _tickedServices = [], _tickedClean = [];
     private readonly BenchmarkStore _benchStore = new(BenchmarkStore.DefaultPath);
     private CancellationTokenSource? _recording;
+    private UpdateManager? _updates;
+    private UpdateInfo? _update;
 
     public MainWindow(SettingsStore settingsStore, AppSettings settings)
     {
@@ -52,7 +58,12 @@ public partial class MainWindow : Window
         SetUpBoost();
         _ = ShowClean();
         ShowBenchmarks();
+        ShowLicence();
+        SetUpThemes();
+        VersionLine.Text = $"VelraRa {Version}";
     }
+
+    private static string Version => typeof(MainWindow).Assembly.GetName().Version?.ToString() ?? "";
 
     private void ShowWarnings()
     {
@@ -65,6 +76,8 @@ public partial class MainWindow : Window
         if (!AccountCheck.SameAccount(Environment.UserName, AccountCheck.SignedInUser() ?? ""))
             warnings.Add($"VelraRa runs as {Environment.UserName}, not as the account signed in on this PC, " +
                          "so its changes would land in that other account's profile.");
+        if (new GameBoost(new WinProcesses(), _services, _boostStore).IsActive)
+            warnings.Add("A boost from an earlier run is still in place: Restore on the Boost tab puts everything back.");
         Warnings.Text = string.Join("\n", warnings);
         Warnings.Visibility = warnings.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
     }
@@ -302,4 +315,138 @@ public partial class MainWindow : Window
     }
 
     private void CancelRecording(object sender, RoutedEventArgs e) => _recording?.Cancel();
+
+    // ---------- Licence ----------
+
+    private static string Describe(LicenseState s) => (s.Access, s.Reason) switch
+    {
+        (Access.Pro, _) => $"Pro, {s.Plan} plan, until {s.Expires:d}",
+        (Access.Trial, _) => $"Trial until {s.Expires:d}",
+        (_, EndReason.TrialEnded) => $"Free: the trial ended on {s.Expires:d}.",
+        (_, EndReason.NeedsReconnect) => $"Free: your {s.Plan} licence ran to {s.Expires:d} and needs to reconnect. Press Activate.",
+        _ => "Free",
+    };
+
+    private void ShowLicence() => LicenceLine.Text = Describe(Licence());
+
+    private async void Activate(object sender, RoutedEventArgs e)
+    {
+        // An empty box reconnects with the saved key.
+        var key = string.IsNullOrWhiteSpace(KeyBox.Text) ? _licenseStore.Load().Key : KeyBox.Text.Trim();
+        if (string.IsNullOrWhiteSpace(key)) { LicenceOutcome.Text = "Enter your licence key."; return; }
+        await AskServer(() => _licenseClient.ActivateAsync(key, _pc), key);
+    }
+
+    private async void StartTrial(object sender, RoutedEventArgs e) =>
+        await AskServer(() => _licenseClient.StartTrialAsync(_pc), null);
+
+    private async Task AskServer(Func<Task<ServerResult>> call, string? key)
+    {
+        ActivateButton.IsEnabled = TrialButton.IsEnabled = false;
+        LicenceOutcome.Text = "Asking the licence server…";
+        try
+        {
+            var r = await Task.Run(call);
+            var saved = _licenseStore.Load();
+            if (r.Token is not null)
+            {
+                _licenseStore.Save(new LicenseFile(r.Token, key ?? saved.Key));
+                LicenceOutcome.Text = "";
+            }
+            else
+            {
+                if (key is not null && r.KeyRejected) _licenseStore.Save(saved with { Key = null });
+                LicenceOutcome.Text = r.Error;
+            }
+            ShowLicence();
+        }
+        catch (Exception ex) { LicenceOutcome.Text = ex.Message; }
+        finally { ActivateButton.IsEnabled = TrialButton.IsEnabled = true; }
+    }
+
+    private void BuyPro(object sender, RoutedEventArgs e) =>
+        Process.Start(new ProcessStartInfo(LicenseConfig.BuyUrl) { UseShellExecute = true })?.Dispose();
+
+    // ---------- Theme ----------
+
+    private void SetUpThemes()
+    {
+        foreach (var theme in ThemeCatalog.All)
+        {
+            var button = new Button { Content = theme.Name, Background = ThemeManager.Gradient(theme), Width = 140, Height = 60 };
+            button.Click += (_, _) =>
+            {
+                ThemeManager.Apply(theme);
+                _settings = _settings with { ThemeId = theme.Id };
+                _settingsStore.Save(_settings);
+            };
+            ThemePanel.Children.Add(button);
+        }
+    }
+
+    // ---------- About ----------
+
+    private async void CheckForUpdates(object sender, RoutedEventArgs e)
+    {
+        var updates = new UpdateManager(LicenseConfig.UpdateUrl);
+        if (!updates.IsInstalled) { AboutOutcome.Text = "Updates come with the installed app."; return; }
+        UpdateButton.IsEnabled = false;
+        AboutOutcome.Text = "Looking for updates…";
+        try
+        {
+            var info = await Task.Run(updates.CheckForUpdatesAsync);
+            if (info is null) { AboutOutcome.Text = "VelraRa is up to date."; return; }
+            (_updates, _update) = (updates, info);
+            AboutOutcome.Text = $"Version {info.TargetFullRelease.Version} is ready.\n\n" +
+                                ReleaseNotes.ToPlainText(info.TargetFullRelease.NotesMarkdown ?? "");
+            InstallButton.Visibility = Visibility.Visible;
+        }
+        catch (Exception ex) { AboutOutcome.Text = ex.Message; }
+        finally { UpdateButton.IsEnabled = true; }
+    }
+
+    private async void InstallUpdate(object sender, RoutedEventArgs e)
+    {
+        InstallButton.IsEnabled = false;
+        AboutOutcome.Text = "Downloading the update…";
+        try
+        {
+            await Task.Run(() => _updates!.DownloadUpdatesAsync(_update!));
+            _updates!.ApplyUpdatesAndRestart(_update!);
+        }
+        catch (Exception ex)
+        {
+            AboutOutcome.Text = ex.Message;
+            InstallButton.IsEnabled = true;
+        }
+    }
+
+    private void ExportReport(object sender, RoutedEventArgs e)
+    {
+        var dialog = new Microsoft.Win32.SaveFileDialog
+        {
+            FileName = $"VelraRa report {DateTime.Now:yyyy-MM-dd}.txt", Filter = "Text files|*.txt",
+        };
+        if (dialog.ShowDialog(this) != true) return;
+        try
+        {
+            var saved = _licenseStore.Load();
+            var signedIn = AccountCheck.SignedInUser();
+            var recentPoint = _gate.HasRecentPoint();
+            var checks = new[]
+            {
+                ("Restore point from the last 24 hours", recentPoint, recentPoint ? "found" : "none yet"),
+                ("Running as the signed-in account", AccountCheck.SameAccount(Environment.UserName, signedIn ?? ""),
+                    $"{Environment.UserName}, signed in: {signedIn ?? "unknown"}"),
+                ("Saved originals readable", _backup.LoadWarning is null, _backup.LoadWarning ?? "backup.json read"),
+            };
+            var files = Directory.Exists(AppPaths.DataDir)
+                ? Directory.GetFiles(AppPaths.DataDir).Select(f => Path.GetFileName(f))
+                : [];
+            File.WriteAllText(dialog.FileName, SupportReport.Build(Version, Environment.OSVersion.VersionString, files,
+                Describe(Licence()), _backup.Ids.Count, checks, Log.Path, [saved.Key ?? "", saved.Token ?? ""]));
+            AboutOutcome.Text = "Report saved to " + dialog.FileName;
+        }
+        catch (Exception ex) { AboutOutcome.Text = ex.Message; }
+    }
 }
