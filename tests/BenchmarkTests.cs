@@ -35,6 +35,22 @@ public class BenchmarkTests
     }
 
     [Fact]
+    public async Task RecorderThatWritesMuchToItsOutputStillFinishes()
+    {
+        // More than a pipe holds, before the CSV is written: an unread output would stall it.
+        var tool = Path.Combine(Directory.CreateTempSubdirectory().FullName, "PresentMon");
+        File.WriteAllText(tool, """
+            #!/usr/bin/env python3
+            import sys
+            sys.stdout.write("status line\n" * 20000)
+            open(sys.argv[sys.argv.index("--output_file") + 1], "w").write("Application,ProcessID,msBetweenPresents\n")
+            """);
+        File.SetUnixFileMode(tool, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        using var limit = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+        Assert.StartsWith("Application,", await new PresentMonRecorder(tool).RecordAsync(1, 0, limit.Token));
+    }
+
+    [Fact]
     public async Task MissingRecorderSaysSo()
     {
         var e = await Assert.ThrowsAsync<InvalidOperationException>(() =>

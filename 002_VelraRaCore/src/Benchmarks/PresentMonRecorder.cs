@@ -41,11 +41,11 @@ public class PresentMonRecorder
 
         try
         {
-            // Standard error is read while the process runs, so a full pipe buffer can't stall
-            // PresentMon before it exits.
+            // Standard error and output are read while the process runs, so a full pipe buffer
+            // can't stall PresentMon before it exits.
             var err = p.StandardError.ReadToEndAsync(cancel);
+            _ = p.StandardOutput.ReadToEndAsync(cancel);
 
-            // Standard output is redirected but never read.
             await p.WaitForExitAsync(cancel);
 
             if (p.ExitCode != 0 || !File.Exists(csv))
