@@ -112,6 +112,17 @@ public sealed class TweakTests : IDisposable
 
         Engine().Undo(Row("nagle-off"));
         Assert.False(_reg.Read(interfaces + @"\{a}", "TcpAckFrequency").Existed);
+
+        // A null value is a delete, and Undo puts the old value back.
+        _reg.Write(interfaces + @"\{a}", "TcpAckFrequency", 2, RegistryValueKind.DWord);
+        var delete = Row("nagle-off") with
+        {
+            Action = new KeyGroupChange(KeyGroup.ConnectedInterfaces, [new GroupValue("TcpAckFrequency", null, RegistryValueKind.DWord)]),
+        };
+        Assert.Equal(ResultKind.Applied, Engine().Apply(delete).Kind);
+        Assert.False(_reg.Read(interfaces + @"\{a}", "TcpAckFrequency").Existed);
+        Engine().Undo(delete);
+        Assert.Equal("2", _reg.Read(interfaces + @"\{a}", "TcpAckFrequency").Text);
     }
 
     [Fact]

@@ -171,10 +171,11 @@ public class TweakEngine
                 _power.SetSetting(_power.GetActive(), s.Subgroup, s.Setting, s.Value, s.Value);
                 break;
             case KeyGroupChange k:
-                // Every key in the group, written to the same value.
+                // Every key in the group, written to the same value; a null value is deleted.
                 foreach (string path in KeyGroups.Find(k.Group, _registry))
                     foreach (var v in k.Values)
-                        _registry.Write(path, v.Name, v.Value, v.Kind);
+                        if (v.Value is null) _registry.Delete(path, v.Name);
+                        else _registry.Write(path, v.Name, v.Value, v.Kind);
                 break;
             case GpuSettingChange g:
                 // ReadGpu already threw when _gpu is null, and Apply calls Change only after
