@@ -89,6 +89,7 @@ public sealed class BoostTests : IDisposable
             [.. Enumerable.Range(0, services).Select(i => $"svc{i}")], [], []);
 
         Assert.Equal("Nothing to close: your PC is already clear", Result([], 0).Summary);
+        Assert.Equal("Nothing was closed", (Result([], 0) with { Failed = ["Discord"] }).Summary);
         Assert.Equal("Closed 1 background app (1 process) · may help smoothness", Result([1], 0).Summary);
         Assert.Equal("Closed 2 background apps (5 processes) and paused 3 services · may help smoothness", Result([3, 2], 3).Summary);
         Assert.Equal("Paused 1 service · may help smoothness", Result([], 1).Summary);

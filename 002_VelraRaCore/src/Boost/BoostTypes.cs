@@ -7,8 +7,8 @@ public record RunningProcess(int Id, string Name, string? Path, bool HasWindow);
 public record ClosedApp(string Name, int Processes, string? RelaunchPath);
 
 /// <summary>
-/// Outcome of one boost run. Closed and PausedServices drive the summary; LeftOpen and Failed are
-/// carried for display but never change Summary.
+/// Outcome of one boost run. Closed and PausedServices drive the summary; LeftOpen is carried for
+/// display, and Failed changes Summary only when nothing was closed or paused.
 /// </summary>
 public record BoostResult(
     IReadOnlyList<ClosedApp> Closed,
@@ -40,10 +40,10 @@ public record BoostResult(
     {
         get
         {
-            // The "already clear" message is used only when nothing was closed and nothing was
-            // paused. Failures alone still fall into this branch.
+            // The "already clear" message is used only when nothing was closed, paused or failed;
+            // failures alone say that nothing was closed.
             if (Closed.Count == 0 && PausedServices.Count == 0)
-                return "Nothing to close: your PC is already clear";
+                return Failed.Count == 0 ? "Nothing to close: your PC is already clear" : "Nothing was closed";
             var parts = new List<string>();
             // Pluralises apps with S() and processes with "es" separately. For example, 2 apps
             // with 5 processes gives "Closed 2 background apps (5 processes)".
