@@ -26,13 +26,13 @@ public static class Program
             try
             {
                 // Relaunch the same exe through the shell so Windows shows the elevation prompt;
-                // each argument is re-quoted, so an argument containing a quote breaks the split.
+                // the arguments go as a list, so each is escaped and passed on unchanged.
                 var psi = new ProcessStartInfo(Environment.ProcessPath!)
                 {
                     UseShellExecute = true,
                     Verb = "runas",
-                    Arguments = string.Join(" ", args.Select(a => "\"" + a + "\"")),
                 };
+                foreach (var a in args) psi.ArgumentList.Add(a);
                 Process.Start(psi);
             }
             catch (System.ComponentModel.Win32Exception)
