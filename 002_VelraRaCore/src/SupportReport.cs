@@ -3,7 +3,7 @@ using System.Text;
 namespace VelraRa.Core;
 
 /// <summary>
-/// Builds the support bundle (FEATURES.md §5.1 "export diagnostic report"): versions, license
+/// Builds the support bundle ("Export diagnostic report"): versions, license
 /// state, backup contents, verification checks and a log tail — the things support needs to
 /// reproduce a report from a stranger's machine. Never includes license keys (live or saved)
 /// or the last-run summary (which carries license verdicts).

@@ -73,7 +73,7 @@ public class GameBoost(
 
         var own = Environment.ProcessId;
         var before = processes.CountAll();
-        var running = processes.List();   // bez WMI
+        var running = processes.List();   // without WMI
 
         foreach (var app in _apps.Where(a => deep || !a.Deep))
         {

@@ -1,6 +1,6 @@
 namespace VelraRa.Core.Settings;
 
-/// <summary>One color theme: tokens from the HTML reference design.</summary>
+/// <summary>One color theme.</summary>
 public record Theme(string Id, string Name, string Accent, string Accent2);
 
 /// <summary>The six themes, in the Theme page's order. Default is the Neon one.</summary>

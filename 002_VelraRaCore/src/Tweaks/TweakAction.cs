@@ -6,7 +6,7 @@ namespace VelraRa.Core.Tweaks;
 /// A change VelraRa makes to the PC — the domain's vocabulary for what the UI Read/Write/Delete
 /// facets turn into. Every kind knows how to read its own current state, how to apply itself and
 /// how to restore a snapshot taken with the same kind, which is what gives VelraRa both guaranteed
-/// revert and the truthful applied/not-applied verdict (FEATURES.md §6.2).
+/// revert and the truthful applied/not-applied verdict.
 /// </summary>
 public abstract record TweakAction;
 

@@ -3,7 +3,7 @@ using System.Text.RegularExpressions;
 namespace VelraRa.Core.Updates;
 
 /// <summary>
-/// Release-note text for the update panel (FEATURES.md §5.7). GitHub serves release bodies as
+/// Release-note text for the update panel. GitHub serves release bodies as
 /// markdown; the panel is a plain-text frame, so the markdown is flattened into readable
 /// lines instead of rendered.
 /// </summary>
