@@ -104,7 +104,7 @@ public sealed class WinGpuSettings : IGpuSettings
         // ---------- NVDRS_SETTING_V1, byte offsets ----------
         public const int SettingNotFound = unchecked((int)0xFFFFFF60);   // -160
         /// <summary>
-        /// Must equal the size encoded in the version tag written by NewSetting (0x3020 = 12,320).
+        /// The struct size in bytes (0x3020); NewSetting builds the version tag from it.
         /// </summary>
         private const int Size = 12_320;
         public const int IdOffset = 4_100;
@@ -180,7 +180,7 @@ public sealed class WinGpuSettings : IGpuSettings
             for (var i = 0; i < Size; i += 4)
                 Marshal.WriteInt32(p, i, 0);
             // Struct version = sizeof | (1 << 16).
-            Marshal.WriteInt32(p, 0, unchecked((int)0x00013020));
+            Marshal.WriteInt32(p, 0, Size | (1 << 16));
             return p;
         }
 
